@@ -3,6 +3,7 @@ using Google.Protobuf;
 namespace QuareFen.Ipc
 {
 	using global::PipeMethodCalls;
+	using QuareFen.Core.Contracts.Interfaces;
 	using System;
 
 	public partial class ProtobufMessageSerializer<T> : IMessageSerializer, IPipeSerializer
@@ -12,6 +13,12 @@ namespace QuareFen.Ipc
 		public ProtobufMessageSerializer(MessageParser<T> parser)
 		{
 			this.parser = parser;
+		}
+
+		public byte[] Serialize(object o)
+		{
+			// The counterpart of Deserialize: every payload is written as the message T.
+			return ((T)o).ToByteArray();
 		}
 
 		public object Deserialize(byte[] data, Type type)
