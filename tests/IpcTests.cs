@@ -137,6 +137,10 @@ public class IpcTests
 		_ = server.RunAsync();
 		await client.ConnectAsync();
 		Assert.Equal(PipeState.Connected, client.PipeState);
+
+		// A client that can't be made reports its own error, not the missing one.
+		using var unnamed = new ServiceClient("");
+		await Assert.ThrowsAsync<ArgumentException>(() => unnamed.ConnectAsync());
 	}
 
 	[Fact]

@@ -73,7 +73,7 @@ namespace QuareFen.Ipc
 			{
 				// Clearing the field lets a later ConnectAsync try again instead of returning
 				// early.
-				pipeClient!.Dispose();
+				pipeClient?.Dispose();
 				pipeClient = null;
 
 				throw;

@@ -44,9 +44,10 @@ namespace QuareFen.Ipc
 				throw new InvalidOperationException("Server is already running");
 
 			// Linking lets either the caller's token or Dispose stop the loop.
-			cancellationToken = CancellationTokenSource.CreateLinkedTokenSource(
+			using var linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(
 				cancellationTokenSource.Token,
-				cancellationToken).Token;
+				cancellationToken);
+			cancellationToken = linkedTokenSource.Token;
 
 			try
 			{

@@ -52,9 +52,10 @@ namespace QuareFen.Ipc
 			if (isRunning)
 				throw new InvalidOperationException("Server is already running");
 
-			cancellationToken = CancellationTokenSource.CreateLinkedTokenSource(
+			using var linkedTokenSource = CancellationTokenSource.CreateLinkedTokenSource(
 				cancellationTokenSource.Token,
-				cancellationToken).Token;
+				cancellationToken);
+			cancellationToken = linkedTokenSource.Token;
 
 			try
 			{
