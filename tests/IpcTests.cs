@@ -138,7 +138,7 @@ public class IpcTests
 		await client.ConnectAsync();
 		Assert.Equal(PipeState.Connected, client.PipeState);
 
-		// A client that can't be made reports its own error, not the missing one.
+		// When the pipe client can't be made, ConnectAsync throws that error, not a NullReferenceException.
 		using var unnamed = new ServiceClient("");
 		await Assert.ThrowsAsync<ArgumentException>(() => unnamed.ConnectAsync());
 	}
