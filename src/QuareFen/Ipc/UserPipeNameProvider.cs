@@ -21,7 +21,8 @@ public class UserPipeNameProvider : IUserPipeNameProvider
 }
 
 /// <summary>
-/// Manages User-Specific pipe names, to prevents IPC being able to interact with different windows user sessions	/// </summary>
+/// Manages User-Specific pipe names, to prevents IPC being able to interact with different windows user sessions
+/// </summary>
 public interface IUserPipeNameProvider
 {
 	/// <summary>
